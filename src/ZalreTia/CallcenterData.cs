@@ -191,7 +191,7 @@ namespace ZalreTia
                 else
                 {
                     // The first row for a key becomes the accumulator and stays in the list; later
-                    // duplicates are added into it but still remain in calls.
+                    // duplicates are added into it and dropped from calls at the end.
                     dic.Add(key, call);
                 }
             }
@@ -211,9 +211,8 @@ namespace ZalreTia
                 existing.Add(callAgent);
             }
 
-            // Drops every row whose offered-call count ends at 0, including duplicates absorbed
-            // above if their own noc was 0 or null.
-            calls.RemoveAll(x => x.noc.GetValueOrDefault() == 0);
+            // Drops the duplicates absorbed above and every row whose offered-call count ends at 0.
+            calls.RemoveAll(x => x.noc.GetValueOrDefault() == 0 || dic[x.GetKey()] != x);
         }
 
         private List<Calls> GetCallsByDateMain(DateTime minDt, DateTime maxDt, DbConnection connection)

@@ -8,7 +8,7 @@ packages="postgresql unixodbc odbc-postgresql"
 dpkg -s $packages >/dev/null 2>&1 || { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y $packages; }
 version=$(ls /usr/lib/postgresql | sort -V | tail -n 1)
 pg_lsclusters -h | grep -q . || pg_createcluster "$version" main
-pg_ctlcluster "$version" main start || pg_ctlcluster "$version" main status
+pg_ctlcluster "$version" main status >/dev/null || pg_ctlcluster "$version" main start
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE zalretia LOGIN PASSWORD ''zalretia''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'zalretia')\gexec
 SELECT 'CREATE DATABASE zalretia OWNER zalretia' WHERE NOT EXISTS (SELECT FROM pg_database WHERE datname = 'zalretia')\gexec

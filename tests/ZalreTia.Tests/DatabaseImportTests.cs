@@ -90,6 +90,39 @@ namespace ZalreTia.Tests
         }
 
         [Fact]
+        public void CallsByDateArriveSummedWithAgentSegmentsAndResumeFromLastTimeLocal()
+        {
+            // Yesterday: at 01:00 split 1 with two agents; at 07:00 two rows of split 2; at 13:00
+            // an agent with no split row; at 13:30 a split row that counts no call.
+            ZalreTiaProgram.ExecuteSql(@"TRUNCATE hsplit, hagent;
+                INSERT INTO hsplit VALUES (CAST(? AS date), 100, 1, 2), (CAST(? AS date), 700, 2, 1), (CAST(? AS date), 700, 2, 1),
+                    (CAST(? AS date), 1330, 2, 0);
+                INSERT INTO hagent VALUES (CAST(? AS date), 100, 'a1', 1, 4, 10, 2), (CAST(? AS date), 100, 'a2', 1, 1, 5, 1),
+                    (CAST(? AS date), 1300, 'a1', 1, 3, 20, 4)", Enumerable.Repeat((object)DateTime.Today.AddDays(-1), 7).ToArray());
+
+            using (var cyviTro = ZalreTiaProgram.StartCyviTro())
+            {
+                var settings = ZalreTiaProgram.Settings(cyviTro, "callsbyDate", "callsByDateAgent", "agentEvents");
+                settings["importAgentEvents"] = "false";
+                settings["initialImportDays"] = "1";
+
+                var run = ZalreTiaProgram.Run(settings);
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal(new[] { ("calls", 1), ("calls", 1), ("calls", 1) }, cyviTro.Posts);
+                var calls = cyviTro.Switch(1).Calls.Values.OrderBy(c => (DateTime)c["timestamp"]).ToList();
+                Assert.Equal(
+                    new[] { "01:00 1 abandon 2 noc 7 talk 15000 wrap 3000 a1 10000 2000 a2 5000 1000", "07:00 2 abandon 2 noc 2 talk 0 wrap 0", "13:00 1 abandon 0 noc 3 talk 20000 wrap 4000 a1 20000 4000" },
+                    calls.Select(c => $"{c["timestamp"]:HH:mm} {c["tag1"]} abandon {c["abandon"]} noc {c["noc"]} talk {c["talk"]} wrap {c["wrap"]}"
+                        + string.Concat(c["segments"].Select(g => $" {g["agent"]} {g["talk"]} {g["wrap"]}"))));
+
+                run = ZalreTiaProgram.Run(settings);
+                Assert.True(run.ExitCode == 0, run.Output);
+                Assert.Equal(4, cyviTro.Posts.Count);
+                Assert.Equal(3, cyviTro.Switch(1).Calls.Count);
+            }
+        }
+
+        [Fact]
         public void CyviTroRefusalsEndTheRun()
         {
             using (var cyviTro = ZalreTiaProgram.StartCyviTro())
