@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
 using System.Net;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace ZalreTia.StandIns
@@ -18,7 +19,7 @@ namespace ZalreTia.StandIns
 
         /// <summary>
         /// What each switch has stored: calls by callid or text id, agent events by agent, kind and
-        /// timestamp.
+        /// timestamp, tracker rows once each.
         /// </summary>
         public readonly Dictionary<short, SwitchStore> Switches = new Dictionary<short, SwitchStore>();
 
@@ -98,6 +99,17 @@ namespace ZalreTia.StandIns
                 }
                 return this.Stored("agent-event", agentEvents.Count);
             }
+            if (method == "POST" && (path == "genesis-call-tracker" || path == "genesis-agent-tracker"))
+            {
+                JObject postGenesisCalls = JObject.Parse(body);
+                SwitchStore store = this.Switch((short)postGenesisCalls["switchId"]);
+                var rows = path == "genesis-call-tracker" ? store.CallTracker : store.AgentTracker;
+                foreach (JObject row in postGenesisCalls["list"])
+                {
+                    rows[row.ToString(Formatting.None)] = row;
+                }
+                return this.Stored(path, postGenesisCalls["list"].Count());
+            }
             if (method == "DELETE" && path == "session")
             {
                 this._tokens.Remove(bearer);
@@ -120,12 +132,20 @@ namespace ZalreTia.StandIns
             public readonly Dictionary<string, JObject> AgentEvents = new Dictionary<string, JObject>();
 
             /// <summary>
+            /// Websupervisor tracker rows, each kept once, with their time in "stamp".
+            /// </summary>
+            public readonly Dictionary<string, JObject> CallTracker = new Dictionary<string, JObject>();
+            public readonly Dictionary<string, JObject> AgentTracker = new Dictionary<string, JObject>();
+
+            /// <summary>
             /// A part is null while nothing of it is stored.
             /// </summary>
             public object GetImportConfig()
             {
-                DateTime? lastCall = this.Calls.Values.Max(c => (DateTime?)c["timestamp"]);
-                DateTime? lastAgentEvent = this.AgentEvents.Values.Max(e => (DateTime?)e["timestamp"]);
+                DateTime? lastCall = this.Calls.Values.Select(c => (DateTime?)c["timestamp"])
+                    .Concat(this.CallTracker.Values.Select(r => (DateTime?)r["stamp"])).Max();
+                DateTime? lastAgentEvent = this.AgentEvents.Values.Select(e => (DateTime?)e["timestamp"])
+                    .Concat(this.AgentTracker.Values.Select(r => (DateTime?)r["stamp"])).Max();
                 return new
                 {
                     calls = lastCall == null ? null : new
