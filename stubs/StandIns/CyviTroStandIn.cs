@@ -15,7 +15,6 @@ namespace ZalreTia.StandIns
         private readonly string _email;
         private readonly string _password;
         private readonly string _schema;
-        private readonly HashSet<string> _tokens = new HashSet<string>();
 
         /// <summary>
         /// What each switch has stored: calls by callid or text id, agent events by agent, kind and
@@ -49,20 +48,17 @@ namespace ZalreTia.StandIns
         {
             if (method == "POST" && path == "authentication/user")
             {
-                JObject login = JObject.Parse(body);
-                if ((string)login["email"] != this._email || (string)login["password"] != this._password)
+                string token = this.Login(body, "email", this._email, "password", this._password);
+                if (token == null)
                 {
                     return (HttpStatusCode.Unauthorized, null);
                 }
-
-                string token = Guid.NewGuid().ToString("N");
-                this._tokens.Add(token);
                 return (HttpStatusCode.Created, new { accessToken = token });
             }
 
             string authorization = headers["Authorization"] ?? "";
             string bearer = authorization.StartsWith("Bearer ") ? authorization.Substring(7) : null;
-            if (bearer == null || !this._tokens.Contains(bearer))
+            if (!this.IsLive(bearer))
             {
                 return (HttpStatusCode.Unauthorized, null);
             }
@@ -112,7 +108,7 @@ namespace ZalreTia.StandIns
             }
             if (method == "DELETE" && path == "session")
             {
-                this._tokens.Remove(bearer);
+                this.Logout(bearer);
                 return (HttpStatusCode.NoContent, null);
             }
 

@@ -1,6 +1,7 @@
 // Stand-in, not the real host: the small HttpListener server on 127.0.0.1 that the CyviTro and
 // websupervisor stand-ins share. It serves one request at a time.
 using System;
+using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Net;
@@ -8,12 +9,14 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 
 namespace ZalreTia.StandIns
 {
     public abstract class StandInServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
+        private readonly HashSet<string> _tokens = new HashSet<string>();
 
         /// <summary>
         /// Base address with a trailing slash, for example "http://127.0.0.1:5080/".
@@ -43,6 +46,27 @@ namespace ZalreTia.StandIns
         /// Answers one request: its status code and the body that is sent as JSON, none when null.
         /// </summary>
         protected abstract (HttpStatusCode Status, object Body) Handle(string method, string path, NameValueCollection headers, NameValueCollection query, string body);
+
+        /// <summary>
+        /// Opens a session: a new token when both fields of the login body hold the expected
+        /// values, otherwise null.
+        /// </summary>
+        protected string Login(string body, string nameField, string name, string secretField, string secret)
+        {
+            JObject login = JObject.Parse(body);
+            if ((string)login[nameField] != name || (string)login[secretField] != secret)
+            {
+                return null;
+            }
+
+            string token = Guid.NewGuid().ToString("N");
+            this._tokens.Add(token);
+            return token;
+        }
+
+        protected bool IsLive(string token) => token != null && this._tokens.Contains(token);
+
+        protected void Logout(string token) => this._tokens.Remove(token);
 
         private async Task Serve()
         {

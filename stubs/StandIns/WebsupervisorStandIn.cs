@@ -13,7 +13,6 @@ namespace ZalreTia.StandIns
     {
         private readonly string _appId;
         private readonly string _secret;
-        private readonly HashSet<string> _tokens = new HashSet<string>();
         private readonly List<JObject> _callTracker;
         private readonly List<JObject> _agentTracker;
 
@@ -29,19 +28,16 @@ namespace ZalreTia.StandIns
         {
             if (method == "POST" && path == "Authenticate/Login")
             {
-                JObject login = JObject.Parse(body);
-                if ((string)login["appId"] != this._appId || (string)login["secret"] != this._secret)
+                string token = this.Login(body, "appId", this._appId, "secret", this._secret);
+                if (token == null)
                 {
                     return (HttpStatusCode.Unauthorized, null);
                 }
-
-                string token = Guid.NewGuid().ToString("N");
-                this._tokens.Add(token);
                 return (HttpStatusCode.OK, new { loggedIn = true, serverTime = DateTime.Now.ToString("s"), timeZone = TimeZoneInfo.Local.Id, token });
             }
 
             string sessionToken = headers["is_token"];
-            if (sessionToken == null || !this._tokens.Contains(sessionToken))
+            if (!this.IsLive(sessionToken))
             {
                 return (HttpStatusCode.Unauthorized, null);
             }
@@ -56,7 +52,7 @@ namespace ZalreTia.StandIns
             }
             if (method == "GET" && path == "Authenticate/Logout")
             {
-                this._tokens.Remove(sessionToken);
+                this.Logout(sessionToken);
                 return (HttpStatusCode.OK, null);
             }
 
