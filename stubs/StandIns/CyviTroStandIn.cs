@@ -20,7 +20,7 @@ namespace ZalreTia.StandIns
         /// What each switch has stored: calls by callid or text id, agent events by agent, kind and
         /// timestamp, tracker rows once each.
         /// </summary>
-        public readonly Dictionary<short, SwitchStore> Switches = new Dictionary<short, SwitchStore>();
+        private readonly Dictionary<short, SwitchStore> _switches = new Dictionary<short, SwitchStore>();
 
         /// <summary>
         /// How many rows each endpoint was sent, in the order they came.
@@ -36,10 +36,10 @@ namespace ZalreTia.StandIns
 
         public SwitchStore Switch(short switchId)
         {
-            if (!this.Switches.TryGetValue(switchId, out SwitchStore store))
+            if (!this._switches.TryGetValue(switchId, out SwitchStore store))
             {
                 store = new SwitchStore();
-                this.Switches.Add(switchId, store);
+                this._switches.Add(switchId, store);
             }
             return store;
         }
