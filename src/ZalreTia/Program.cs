@@ -287,6 +287,10 @@ namespace ZalreTia
                                 await genesisApi.Logout();
                             }
                         }
+                        else
+                        {
+                            return 1;
+                        }
                     }
                     else
                     {

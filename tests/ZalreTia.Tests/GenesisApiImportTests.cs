@@ -49,6 +49,7 @@ namespace ZalreTia.Tests
                 posted = cyviTro.Posts.Count;
                 settings["sourcePassword"] = "wrong";
                 run = ZalreTiaProgram.Run(settings);
+                Assert.Equal(1, run.ExitCode);
                 Assert.Contains($"Login to {websupervisor.Address} failed", run.Output);
                 Assert.Equal(posted, cyviTro.Posts.Count);
             }
