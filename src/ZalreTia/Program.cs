@@ -255,9 +255,12 @@ namespace ZalreTia
                                     do
                                     {
                                         var trackerData = await genesisApi.GetCallTracker(start, finish);
-                                        // The boolean result is ignored, so a failed tracker
-                                        // upload does not stop this loop.
-                                        await CyviTroApi.SaveGenesisCallTracker(authenticatedHttpClient, trackerData.item1, switchId);
+                                        // A failed tracker upload ends the run, so its window is
+                                        // sent again by the next run.
+                                        if (!await CyviTroApi.SaveGenesisCallTracker(authenticatedHttpClient, trackerData.item1, switchId))
+                                        {
+                                            return 1;
+                                        }
                                         Console.WriteLine($"Imported calls between {start} and {finish}");
                                         await Task.Delay(delay);
                                         start = finish;
@@ -275,7 +278,10 @@ namespace ZalreTia
                                     do
                                     {
                                         var trackerData = await genesisApi.GetAgentTracker(start, finish);
-                                        await CyviTroApi.SaveGenesisAgentTracker(authenticatedHttpClient, trackerData.item1, switchId);
+                                        if (!await CyviTroApi.SaveGenesisAgentTracker(authenticatedHttpClient, trackerData.item1, switchId))
+                                        {
+                                            return 1;
+                                        }
                                         Console.WriteLine($"Imported agent events between {start} and {finish}");
                                         await Task.Delay(delay);
                                         start = finish;

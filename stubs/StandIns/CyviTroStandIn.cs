@@ -27,6 +27,11 @@ namespace ZalreTia.StandIns
         /// </summary>
         public readonly List<(string Endpoint, int Rows)> Posts = new List<(string, int)>();
 
+        /// <summary>
+        /// An endpoint that a test has the stand-in refuse with 500, or null.
+        /// </summary>
+        public string Refused;
+
         public CyviTroStandIn(int port, string email, string password, string schema) : base(port)
         {
             this._email = email;
@@ -65,6 +70,10 @@ namespace ZalreTia.StandIns
             if (headers["dn-customer-schema"] != this._schema)
             {
                 return (HttpStatusCode.Forbidden, null);
+            }
+            if (path == this.Refused)
+            {
+                return (HttpStatusCode.InternalServerError, null);
             }
 
             if (method == "GET" && path.StartsWith("import-config/"))

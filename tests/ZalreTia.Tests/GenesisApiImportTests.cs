@@ -52,6 +52,17 @@ namespace ZalreTia.Tests
                 Assert.Equal(1, run.ExitCode);
                 Assert.Contains($"Login to {websupervisor.Address} failed", run.Output);
                 Assert.Equal(posted, cyviTro.Posts.Count);
+
+                // A refused upload ends the run, so its window is not passed over.
+                settings.Remove("sourcePassword");
+                foreach (string endpoint in new[] { "genesis-call-tracker", "genesis-agent-tracker" })
+                {
+                    cyviTro.Refused = endpoint;
+                    run = ZalreTiaProgram.Run(settings);
+                    Assert.Equal(1, run.ExitCode);
+                    Assert.Contains($"Failed to save to {endpoint}", run.Output);
+                    Assert.DoesNotContain("Imported agent events", run.Output);
+                }
             }
         }
     }
