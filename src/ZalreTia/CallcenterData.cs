@@ -64,18 +64,18 @@ namespace ZalreTia
         /// </summary>
         public List<AgentEvent> GetAgentEvents(DateTime minDt, DateTime maxDt)
         {
-            DbConnection connection = this.CreateConnection();
+            using DbConnection connection = this.CreateConnection();
             List<AgentEvent> agentEvents = new List<AgentEvent>();
             try
             {
                 connection.Open();
                 this.ShowConnectionSuccessMessage();
 
-                DbCommand command = this.CreateCommand(SqlQueries.AgentEventsQuery, connection);
+                using DbCommand command = this.CreateCommand(SqlQueries.AgentEventsQuery, connection);
                 this.AddParameter(command, "@minDt", minDt);
                 this.AddParameter(command, "@maxDt", maxDt);
 
-                DbDataReader reader = command.ExecuteReader();
+                using DbDataReader reader = command.ExecuteReader();
                 while (reader.Read())
                 {
                     string reasonCode = null;
@@ -115,13 +115,13 @@ namespace ZalreTia
         public List<Calls> GetCalls(int minId)
         {
             List<Calls> calls = null;
-            DbConnection connection = this.CreateConnection();
+            using DbConnection connection = this.CreateConnection();
             try
             {
                 connection.Open();
                 this.ShowConnectionSuccessMessage();
 
-                var command = this.CreateCommand(SqlQueries.CallsQuery, connection);
+                using var command = this.CreateCommand(SqlQueries.CallsQuery, connection);
                 this.AddParameter(command, "@minId", minId);
                 calls = this.ConvertCalls(command);
                 command.Dispose();
@@ -142,7 +142,7 @@ namespace ZalreTia
         /// </summary>
         public List<Calls> GetCallsByDate(DateTime minDt, DateTime maxDt)
         {
-            DbConnection connection = this.CreateConnection();
+            using DbConnection connection = this.CreateConnection();
 
             try
             {
@@ -217,12 +217,12 @@ namespace ZalreTia
 
         private List<Calls> GetCallsByDateMain(DateTime minDt, DateTime maxDt, DbConnection connection)
         {
-            var command = this.CreateCommand(SqlQueries.CallsByDateQuery, connection);
+            using var command = this.CreateCommand(SqlQueries.CallsByDateQuery, connection);
             this.AddParameter(command, "@minDt", minDt);
             this.AddParameter(command, "@maxDt", maxDt);
 
             var result = new List<Calls>();
-            var reader = command.ExecuteReader();
+            using var reader = command.ExecuteReader();
             this.InitGetCallByDate(reader);
             while (reader.Read())
             {
@@ -237,12 +237,12 @@ namespace ZalreTia
 
         private List<CallAgent> GetCallsByDateAgent(DateTime minDt, DateTime maxDt, DbConnection connection)
         {
-            var command = this.CreateCommand(SqlQueries.CallsByDateAgentQuery, connection);
+            using var command = this.CreateCommand(SqlQueries.CallsByDateAgentQuery, connection);
             this.AddParameter(command, "@minDt", minDt);
             this.AddParameter(command, "@maxDt", maxDt);
 
             var result = new List<CallAgent>();
-            var reader = command.ExecuteReader();
+            using var reader = command.ExecuteReader();
             this.InitGetCallByDateAgent(reader);
             while (reader.Read())
             {

@@ -27,7 +27,7 @@ namespace ZalreTia
         /// </summary>
         public static async Task<LoginModel> Login(SourceApiConfig sourceApiConfig)
         {
-            HttpClient client = new HttpClient()
+            using HttpClient client = new HttpClient()
             {
                 BaseAddress = new Uri(sourceApiConfig.BaseAdress),
             };
@@ -44,7 +44,7 @@ namespace ZalreTia
                 "application/json"
             );
 
-            var response = await client.PostAsync("Authenticate/Login", httpContent);
+            using var response = await client.PostAsync("Authenticate/Login", httpContent);
 
             if (response.IsSuccessStatusCode)
             {
