@@ -59,8 +59,7 @@ namespace ZalreTia
         }
 
         /// <summary>
-        /// Errors are only logged; the caller then gets whatever events were read before the
-        /// failure, possibly an empty list.
+        /// Returns null, not the events read before the failure, when the query fails.
         /// </summary>
         public List<AgentEvent> GetAgentEvents(DateTime minDt, DateTime maxDt)
         {
@@ -104,6 +103,7 @@ namespace ZalreTia
             catch (Exception e)
             {
                 Console.WriteLine("Error: " + e.Message);
+                return null;
             }
 
             return agentEvents;

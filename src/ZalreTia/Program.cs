@@ -333,6 +333,10 @@ namespace ZalreTia
                                 // queries Mon 10:00 up to Wed 10:00.
                                 var maxDt = minDt.AddDays(2);
                                 var agentEvents = callcenterData.GetAgentEvents(minDt, maxDt);
+                                if (agentEvents == null)
+                                {
+                                    return 1;
+                                }
                                 List<AgentEvent> batch = new List<AgentEvent>();
                                 foreach (var agentEvent in agentEvents)
                                 {

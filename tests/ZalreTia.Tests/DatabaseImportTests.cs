@@ -86,6 +86,12 @@ namespace ZalreTia.Tests
                     Assert.Equal(i % 4, (int)agentEvent["kind"]);
                     Assert.Equal(i % 2 == 1 ? "r" + i : null, (string)agentEvent["reasonCode"]);
                 }
+
+                // A failed query ends the run, so its window is not passed over.
+                settings["agentEventsQuery"] = "SELECT no_such_column FROM statagenttracker WHERE ? < ?";
+                run = ZalreTiaProgram.Run(settings);
+                Assert.Equal(1, run.ExitCode);
+                Assert.DoesNotContain("Total count of uploaded agent events", run.Output);
             }
         }
 
