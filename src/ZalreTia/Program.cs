@@ -195,7 +195,7 @@ namespace ZalreTia
                 // password.
                 string strategy = "local";
 
-                HttpClient client = new HttpClient
+                using HttpClient client = new HttpClient
                 {
                     BaseAddress = new Uri(baseAddress)
                 };
@@ -209,7 +209,7 @@ namespace ZalreTia
 
                 StringContent userStringContent = new StringContent(JsonConvert.SerializeObject(authenticationBody), Encoding.UTF8,
                                 "application/json");
-                var userAuthenticRequest =
+                using var userAuthenticRequest =
                             await client.PostAsync("authentication/user", userStringContent);
 
                 if (!userAuthenticRequest.IsSuccessStatusCode)
