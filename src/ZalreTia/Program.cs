@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Net.Http.Headers;
 using System.Threading.Tasks;
 
-using System.Data.SqlClient;
 using System.Net.Http;
 using System.Text;
 using Newtonsoft.Json;
-using System.Linq;
-using System.Data.Odbc;
-using TaskStatus = System.Threading.Tasks.TaskStatus;
 using Newtonsoft.Json.Linq;
 
 namespace ZalreTia
