@@ -53,7 +53,7 @@ namespace ZalreTia
             }
             else
             {
-                Console.WriteLine($"Login to {sourceApiConfig.BaseAdress} failed. Response: ${response}");
+                Console.WriteLine($"Login to {sourceApiConfig.BaseAdress} failed. Response: {response}");
                 return null;
             }
 
@@ -97,7 +97,7 @@ namespace ZalreTia
                 return trackerListTuple;
             } else
             {
-                Console.WriteLine($"Failed to call ${endpoint}. Response: ${response}");
+                Console.WriteLine($"Failed to call {endpoint}. Response: {response}");
                 return null;
              }
         }
@@ -114,7 +114,7 @@ namespace ZalreTia
             }
             else
             {
-                Console.WriteLine($"Failed to log out. Response: ${response}");
+                Console.WriteLine($"Failed to log out. Response: {response}");
             }
         }
 
