@@ -48,10 +48,9 @@ namespace ZalreTia
         public static SqlQueries GetSqlQueries()
         {
             bool hasVmcbAbandon = false;
-            var dbKind = DBKind.Custom;
             var dbKindStr = ConfigurationManager.AppSettings["databaseSystem"];
-            dbKind = DBKind.Infinity;
             // Default for backwards compatibility.
+            var dbKind = DBKind.Infinity;
             if (dbKindStr != null)
             {
                 if (!Enum.TryParse(dbKindStr, out dbKind))
