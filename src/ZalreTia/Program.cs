@@ -453,10 +453,9 @@ namespace ZalreTia
         /// </summary>
         private static async Task<int> ImportByCallsByDate(ImportConfig importConfig, CallcenterData callcenterData, int initialImportDays, HttpClient authenticatedHttpClient, short switchId, double callsByDateInterval, int delay)
         {
-            // A lastTimeLocal of type DateTime is never null, so that part of the condition does
-            // not change the result. The default start is given Unspecified kind to match the
-            // timestamps sent to the server.
-            DateTime minDt = importConfig.calls != null && importConfig.calls.lastTimeLocal != null ?
+            // The default start is given Unspecified kind to match the timestamps sent to the
+            // server.
+            DateTime minDt = importConfig.calls != null ?
                 importConfig.calls.lastTimeLocal : DateTime.SpecifyKind(DateTime.Today.AddDays(-initialImportDays), DateTimeKind.Unspecified);
 
             Console.WriteLine($"Importing calls from {minDt}");
