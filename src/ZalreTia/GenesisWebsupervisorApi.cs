@@ -59,26 +59,26 @@ namespace ZalreTia
 
         }
 
-        public async Task<TrackerListBooleanTuple> GetAgentTracker(DateTime st, DateTime fi)
+        public async Task<TrackerListBooleanTuple> GetAgentTracker(DateTime start, DateTime finish)
         {
-            return await GetTrackerData(st, fi, "System/AgentTracker");
+            return await GetTrackerData(start, finish, "System/AgentTracker");
         }
 
-        public async Task<TrackerListBooleanTuple> GetCallTracker(DateTime st, DateTime fi)
+        public async Task<TrackerListBooleanTuple> GetCallTracker(DateTime start, DateTime finish)
         {
-            return await GetTrackerData(st, fi, "System/CallTracker");
+            return await GetTrackerData(start, finish, "System/CallTracker");
         }
 
         /// <summary>
         /// Shared by both trackers; returns null on a non-success status.
         /// </summary>
-        private async Task<TrackerListBooleanTuple> GetTrackerData(DateTime st, DateTime fi, string endpoint)
+        private async Task<TrackerListBooleanTuple> GetTrackerData(DateTime start, DateTime finish, string endpoint)
         {
             // "s" format drops the time zone, sending the DateTime as given.
             TrackerPostBody body = new TrackerPostBody()
             {
-                start = st.ToString("s", CultureInfo.InvariantCulture),
-                end = fi.ToString("s", CultureInfo.InvariantCulture)
+                start = start.ToString("s", CultureInfo.InvariantCulture),
+                end = finish.ToString("s", CultureInfo.InvariantCulture)
             };
 
             var json = JsonConvert.SerializeObject(body);
